@@ -39,7 +39,7 @@ namespace FenteVo.Tests
       Par.Now = 6;
     }
 
-    public void Dispose() { try { Directory.Delete(Dir, true); } catch (Exception) { } }
+    public virtual void Dispose() { try { Directory.Delete(Dir, true); } catch (Exception) { } }
 
     public static int FreePort()
     {
