@@ -26,7 +26,7 @@ namespace FenteVo
   static class Gate
   {
     public static string Service = BuildInfo.Service;
-    // Local is set only for a loopback -service. The test switches mean nothing without it.
+    // Local is set only for a loopback -service; -base, -parallel and -machine count only then.
     public static bool Local, DryPlay;
     public static string FakeMachine, CodeFile, AutoFileOver;
 
