@@ -66,8 +66,9 @@ namespace StandIn
               {
                 byte[] z = Deflate(buf, n);
                 bool packed = z.Length < n;
-                pieces.Add(new object[] { Hash(buf, n), n, 0, packOut.Position, packed ? z.Length : n, packed ? 1 : 0 });
-                packOut.Write(packed ? z : buf, 0, packed ? z.Length : n);
+                int stored = packed ? z.Length : n;
+                pieces.Add(new object[] { Hash(buf, n), n, 0, packOut.Position, stored, packed ? 1 : 0 });
+                packOut.Write(packed ? z : buf, 0, stored);
               }
             files.Add(new Dictionary<string, object> { { "p", f.Substring(root.Length + 1).Replace('\\', '/') }, { "s", new FileInfo(f).Length }, { "c", pieces } });
           }
