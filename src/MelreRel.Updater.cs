@@ -459,9 +459,9 @@ namespace FenteVo
         }
 
         // Checks a file on disk piece by piece against the hashes of the manifest.
-        private bool Whole(MFile f)
+        private bool Whole(MFile f, string end = "")
         {
-            string p = Full(f.Path);
+            string p = Full(f.Path) + end;
             FileInfo fi = new FileInfo(p);
             if (!fi.Exists || fi.Length != f.Size) return false;
             // This is 4 MiB, and a piece's Len must not be larger than this buffer.
@@ -547,9 +547,9 @@ namespace FenteVo
                 else if (!verifyAll && SamePieces(before, f)) ok = true;   // an ordinary start's unchanged file: size and pieces agree, trusted as such
                 else { Say("Checking " + Path.GetFileName(f.Path) + "..."); ok = Whole(f); total += f.Size; if (verifyAll) Progress(total, grand); }   // each piece must have the hash the manifest gives
                 if (!ok) {
-                    string tmp = Full(f.Path) + ".lbhready";     // a .lbhready of the right size was made by an earlier run: put in place at the end
+                    string tmp = Full(f.Path) + ".lbhready";     // a .lbhready with the manifest's hashes was made by an earlier run: put in place at the end
                     FileInfo done = new FileInfo(tmp);
-                    if (done.Exists && done.Length != f.Size) File.Delete(tmp);   // a job with the wrong length is thrown away
+                    if (done.Exists && !Whole(f, ".lbhready")) File.Delete(tmp);   // a job made for another version, or of the wrong length, is thrown away
                     todo.Add(f);
                 }
             }

@@ -96,6 +96,27 @@ namespace FenteVo.Tests
     }
 
     [Fact]
+    public void AFileLeftReadyForAnOlderVersionIsMadeAnew()
+    {
+      Version("0.1");
+      Served().Run(false);
+      Version("0.2");
+      Updater u = Served();
+      // Closed while new.txt is put together, so data.bin waits as .lbhready.
+      u.Say = delegate (string s) { if (s.StartsWith("Putting together new.txt")) u.Stop = true; };
+      Assert.Throws<OperationCanceledException>(() => u.Run(false));
+      Assert.True(File.Exists(Path.Combine(Dir, "Rustfall", "data.bin.lbhready")));
+      // 0.3 changes data.bin and keeps its size.
+      Version("0.3");
+      string data = Path.Combine(versions, "0.3", "Rustfall", "data.bin");
+      byte[] b = File.ReadAllBytes(data);
+      b[20000] ^= 0xff;
+      File.WriteAllBytes(data, b);
+      Served().Run(false);
+      Same("0.3");
+    }
+
+    [Fact]
     public void CheckingMakesADamagedFileAnew()
     {
       Version("0.1");
