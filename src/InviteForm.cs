@@ -102,9 +102,9 @@ namespace FenteVo {
 					this.BeginInvoke(new Action(delegate {
 						Last = r;
 						busy = false;
-						// Only state 0 counts as accepted. The code is saved and the dialog closed
+						// Only Good counts as accepted. The code is saved and the dialog closed
 						// only then, and every other state reopens the box with the message.
-						if (r.State == 0) {
+						if (r.State == GateResult.Good) {
 							Gate.SaveCode(code);
 							DialogResult = DialogResult.OK;
 						} else {

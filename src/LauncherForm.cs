@@ -282,7 +282,7 @@ namespace FenteVo
       {
         Ui(delegate { status = "Checking your invite code..."; Invalidate(); });
         r = Gate.Check(code, dir);
-        if (dir != null) Updater.LogTo(dir, "invite code: " + (r.State == 0 ? "good (" + r.Kind + ")" : r.Reason + ": " + r.Message));
+        if (dir != null) Updater.LogTo(dir, "invite code: " + (r.State == GateResult.Good ? "good (" + r.Kind + ")" : r.Reason + ": " + r.Message));
         // A good or offline result for the stored code goes on without asking. Only a refusal
         // reopens the dialog.
         if (r.State != GateResult.Bad) return r;

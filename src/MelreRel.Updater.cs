@@ -86,7 +86,7 @@ namespace FenteVo
         private HttpWebRequest Req(string name)
         {
             HttpWebRequest w = (HttpWebRequest)WebRequest.Create(Base + name);
-            w.UserAgent = "MelreRel/" + 6;
+            w.UserAgent = "MelreRel/" + BuildInfo.LauncherVersion;
             w.Timeout = 30000;             // the answer to asking starts within this
             w.ReadWriteTimeout = 60000;    // and a line that goes quiet for this long is dead, and is asked again
             // With redirects off, a redirect comes back as its own status and is refused by the OK
@@ -282,8 +282,7 @@ namespace FenteVo
         // up to 32 MiB a span when Par.Now is 1 and 8 MiB otherwise.
         private static List<Span> Runs(List<KeyValuePair<int, Piece>> need)
         {
-            // 32 << 20 is 33,554,432 bytes, and 8 << 20 is 8,388,608.
-            long cap = Par.Now == 1 ? 32 << 20 : 8 << 20;
+            long cap = Par.Now == 1 ? Par.RangeCapOne : Par.RangeCap;
             // Sorting by group, pack and offset puts pieces that lie next to each other in a pack
             // side by side, so they merge into one request.
             need.Sort(delegate(KeyValuePair<int, Piece> a, KeyValuePair<int, Piece> b) {
@@ -415,7 +414,7 @@ namespace FenteVo
                     if (cut && q.Allowed > 1 && (!q.WasCut || now - q.CutTick > 10000)) { q.Allowed = (q.Allowed + 1) / 2; q.WasCut = true; q.CutTick = now; q.TimeOuts = 0; cutTo = q.Allowed; }
                     // Eight tries in a row without one good piece end the whole download. Busy is
                     // lowered here because this span is not put back.
-                    if (r.Tries >= 8) { q.Fatal = err; q.Busy--; held = true; Monitor.PulseAll(q); }
+                    if (r.Tries >= Par.Tries) { q.Fatal = err; q.Busy--; held = true; Monitor.PulseAll(q); }
                 }
                 Log("download trouble (try " + r.Tries + ", connection " + (me + 1) + "): " + err.Message);
                 if (cutTo > 0) Log("the server is busy (" + (answered != 0 ? "it answered " + answered : "time-outs") + "): going on with " + cutTo + " connection(s)");
@@ -497,7 +496,7 @@ namespace FenteVo
         public void Run(bool verifyAll)
         {
             Directory.CreateDirectory(Dir);
-            Log("---- launcher " + 6 + (verifyAll ? ", checking every file" : "") + "; folder " + Dir);
+            Log("---- launcher " + BuildInfo.LauncherVersion + (verifyAll ? ", checking every file" : "") + "; folder " + Dir);
             Tell("Checking for updates...");
 
             JavaScriptSerializer js = new JavaScriptSerializer();
@@ -509,9 +508,9 @@ namespace FenteVo
                 foreach (char c in (string)latest["news"]) { if (sb.Length >= 240) break; sb.Append(char.IsControl(c) ? ' ' : c); }
                 News = sb.ToString().Trim();
             }
-            // 6 is this launcher's own number, the same one it sends as its user agent and writes
-            // to the log.
-            if (latest.ContainsKey("min_launcher") && Convert.ToInt32(latest["min_launcher"]) > 6)
+            // This launcher's own number is the one it also sends as its user agent and writes to
+            // the log.
+            if (latest.ContainsKey("min_launcher") && Convert.ToInt32(latest["min_launcher"]) > BuildInfo.LauncherVersion)
                 throw new IOException("This launcher is too old for the newest version. Get the new launcher from thefentevo.com.");
 
             // The newest manifest: every file the game is, cut into pieces.

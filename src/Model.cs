@@ -5,7 +5,7 @@ using System.IO;
 namespace FenteVo {
 
 	/// <summary>How many downloads and checks run at once.</summary>
-	internal static class Par { public const int Workers = 6, RangeCap = 8 * 1024 * 1024, RangeCapOne = 32 * 1024 * 1024, Tries = 8; public static int Now = 6; }
+	internal static class Par { public const int Workers = 6, RangeCap = 8 * 1024 * 1024, RangeCapOne = 32 * 1024 * 1024, Tries = 8; public static int Now = Workers; }
 
 	/// <summary>
 	/// One piece of a file, kept as stored in its pack.

@@ -95,7 +95,7 @@ namespace FenteVo
     static int Main(string[] args)
     {
       // WinINet and .NET Framework use TLS 1.0 unless told otherwise.
-      ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288; // TLS 1.2 and 1.3
+      ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
       // More than two connections to one host: the downloads run several at once (see Par).
       ServicePointManager.DefaultConnectionLimit = 8; ServicePointManager.Expect100Continue = false;
 

@@ -36,7 +36,7 @@ namespace FenteVo.Tests
       Gate.AutoFileOver = Path.Combine(Dir, "autoplay.txt");
       Gate.FakeMachine = "test-machine";
       Gate.DryPlay = false;
-      Par.Now = 6;
+      Par.Now = Par.Workers;
     }
 
     public virtual void Dispose() { try { Directory.Delete(Dir, true); } catch (Exception) { } }
