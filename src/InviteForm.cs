@@ -48,11 +48,11 @@ namespace FenteVo {
 				R(28, 22, 470, 36), StringAlignment.Near, false);
 			Look.Text(g, "You need an invite code to download and update the game.\nIt looks like LBH-ABCDE-FGHJK.",
 				Look.Body(13.5f), Look.Dim, R(30, 62, 462, 42), StringAlignment.Near, true);
-			RectangleF box2 = R(30, 112, 460, 52);
-			Look.Fill(g, box2, (float)(12 * S), Look.Night1);
+			RectangleF frame = R(30, 112, 460, 52);
+			Look.Fill(g, frame, 12 * S, Look.Night1);
 			// The border dims while a check is running.
-			Look.Line(g, box2, (float)(12 * S),
-				busy ? Color.FromArgb(120, Look.Sky) : Color.FromArgb(95, 182, 255), (float)(2 * S));
+			Look.Line(g, frame, 12 * S,
+				busy ? Color.FromArgb(120, Look.Sky) : Color.FromArgb(95, 182, 255), 2 * S);
 			Look.Text(g, note, Look.Body(13.5f), noteBad ? Look.Warn : Look.Dim,
 				R(30, 174, 462, 44), StringAlignment.Near, true);
 		}
@@ -150,8 +150,8 @@ namespace FenteVo {
 			Look.Text(g, "The FenteVo needs about 5 GB, and about 5 GB more while an update is put in.",
 				Look.Body(13.5f), Look.Dim, R(30, 62, 500, 42), StringAlignment.Near, true);
 			RectangleF box = R(30, 112, 500, 52);
-			Look.Fill(g, box, (float)(12 * S), Look.Night1);
-			Look.Line(g, box, (float)(12 * S), Color.FromArgb(120, Look.Sky), (float)(2 * S));
+			Look.Fill(g, box, 12 * S, Look.Night1);
+			Look.Line(g, box, 12 * S, Color.FromArgb(120, Look.Sky), 2 * S);
 			using (StringFormat sf = new StringFormat(StringFormat.GenericTypographic))
 			using (SolidBrush br = new SolidBrush(Look.Cream)) {
 				sf.LineAlignment = StringAlignment.Center;

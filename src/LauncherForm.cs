@@ -380,13 +380,12 @@ namespace FenteVo
             // A build given on the command line takes the place of the one the service names.
             string url = baseUrl != null ? baseUrl : gate.Base;
             mine = new Updater(url, dir);
-            Updater it = mine;   // the very updater that ran, however many have been made since
             mine.Say = delegate (string s)
             {
               Ui(delegate
               {
                 status = s;
-                news = it.News;
+                news = mine.News;
                 // These two phases write to disk and do not download, so the speed history is
                 // cleared.
                 if (s.StartsWith("Putting together") || s.StartsWith("Finishing"))

@@ -594,9 +594,8 @@ namespace FenteVo
 
             // The most room taken at once: the files made so far, plus the downloaded pieces of the files
             // still to come, going through the files in order.
-            long worstPeak = 0;
+            long worstPeak = need;
             {
-                long temp = need;
                 long[] live = new long[todo.Count];
                 long lv = 0, pk = 0;
                 foreach (KeyValuePair<int, Piece> kv in getAll) { live[fileOfDl[kv.Value.H]] += kv.Value.Len; lv += kv.Value.Len; }
@@ -605,17 +604,16 @@ namespace FenteVo
                 // MB downloaded, then B is 50 MB with 20 MB. The peaks are 100 + 50 = 150 and then
                 // 150 + 20 = 170, so 170 MB.
                 for (int fj = 0; fj < todo.Count; fj++)
-                    if (!File.Exists(Full(todo[fj].Path) + ".lbhready")) { pk += todo[fj].Size; if (pk + lv > temp) temp = pk + lv; lv -= live[fj]; }
-                worstPeak = temp;
+                    if (!File.Exists(Full(todo[fj].Path) + ".lbhready")) { pk += todo[fj].Size; if (pk + lv > worstPeak) worstPeak = pk + lv; lv -= live[fj]; }
             }
 
             // Asked before anything is downloaded: the worst case above and 256 MiB to spare.
-            long temp2 = worstPeak + (256 << 20);
+            long room = worstPeak + (256 << 20);
             long free = -1;
             try {
                 DriveInfo di = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(Dir)));
                 free = di.AvailableFreeSpace;
-                if (free < temp2) throw new IOException("Not enough room on drive " + di.Name + " The update needs " + Mb(temp2) + " free while it works; there is " + Mb(free) + ".");
+                if (free < room) throw new IOException("Not enough room on drive " + di.Name + " The update needs " + Mb(room) + " free while it works; there is " + Mb(free) + ".");
             } catch (ArgumentException) { }
             Tell((cur == null ? "Installing Alpha " : "Updating to Alpha ") + m.Version + ": " + Mb(Want) + " to download.");
             Progress(0, Want);
