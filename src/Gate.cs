@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
@@ -80,11 +79,8 @@ namespace FenteVo
     static string Machine()
     {
       if (Local && FakeMachine != null) return FakeMachine;
-      using (SHA256 h = SHA256.Create())
-      {
-        byte[] d = h.ComputeHash(Encoding.UTF8.GetBytes(Environment.MachineName + "\n" + Environment.UserName));
-        return BitConverter.ToString(d, 0, 16).Replace("-", "").ToLowerInvariant();
-      }
+      byte[] who = Encoding.UTF8.GetBytes(Environment.MachineName + "\n" + Environment.UserName);
+      return Updater.Hash(who, who.Length);
     }
 
     /// <summary>

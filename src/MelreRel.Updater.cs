@@ -138,7 +138,7 @@ namespace FenteVo
             }
         }
 
-        private static string Hash(byte[] b, int n)
+        internal static string Hash(byte[] b, int n)
         {
             using (SHA256 h = SHA256.Create()) {
                 byte[] d = h.ComputeHash(b, 0, n);
